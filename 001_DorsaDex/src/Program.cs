@@ -170,7 +170,7 @@ namespace DorsaDex {
             // The low part goes through uint so a value such as 0xFFFFFFFF is not sign-extended
             // over the high 32 bits.
             long modified=((long)(uint)info.Write.dwHighDateTime<<32)|(uint)info.Write.dwLowDateTime;
-            return "v2:"+info.Volume+":"+s.Journal+":"+Hashing.Hex(identity)+":"+usn+":"+file.Length+":"+modified;
+            return "v2:"+info.Volume+":"+s.Journal+":"+DorsaDex.Updates.UpdateProtocol.Hex(identity)+":"+usn+":"+file.Length+":"+modified;
         }
         public static string ReadStamp(FileStream file) {
             // The longest matching session root wins, so nested roots use the innermost session.
@@ -201,13 +201,13 @@ namespace DorsaDex {
                     using(sha) {
                         int n;
                         while((n=file.Read(session.Buffer,0,session.Buffer.Length))>0) { token.ThrowIfCancellationRequested(); session.HashedBytes+=n; sha.TransformBlock(session.Buffer,0,n,session.Buffer,0); }
-                        sha.TransformFinalBlock(new byte[0],0,0); digest=Hashing.Hex(sha.Hash);
+                        sha.TransformFinalBlock(new byte[0],0,0); digest=DorsaDex.Updates.UpdateProtocol.Hex(sha.Hash);
                     }
                     // Both stamps are null without a journal, so then only the length is checked
                     // again.
                     string after=Stamp(file,session); if(stamp!=after || file.Length!=entry.size) throw new IOException("ไฟล์เปลี่ยนระหว่างตรวจสอบ กรุณาลองใหม่");
                     // Compared ordinally, so the manifest hash must use the same letter case as
-                    // Hashing.Hex.
+                    // DorsaDex.Updates.UpdateProtocol.Hex.
                     if(digest!=entry.sha256) return null; return new CacheEntry{path=entry.path,size=entry.size,sha256=digest,stamp=after};
                 }
             } catch(FileNotFoundException) { return null; } catch(DirectoryNotFoundException) { return null; }
@@ -225,7 +225,7 @@ namespace DorsaDex {
             // the same way, so the entropy matches.
             string root=Path.GetDirectoryName(stateDir); Session session=Get(root); string path=Path.Combine(stateDir,"verified.json");
             try {
-                SafePaths.CheckLinks(path); if(!File.Exists(path)||new FileInfo(path).Length>64*1024*1024L) { session.CacheState="MISSING_OR_OVERSIZE"; return new Cache(); }
+                DorsaDex.Updates.UpdateProtocol.NoLinks(path); if(!File.Exists(path)||new FileInfo(path).Length>64*1024*1024L) { session.CacheState="MISSING_OR_OVERSIZE"; return new Cache(); }
                 string text=File.ReadAllText(path,Encoding.UTF8); if(!text.StartsWith("DORSADEX-VERIFY-2\n",StringComparison.Ordinal)) { session.CacheState="LEGACY_CACHE_REVALIDATED"; return new Cache(); }
                 byte[] protectedBytes=Convert.FromBase64String(text.Substring("DORSADEX-VERIFY-2\n".Length));
                 byte[] json=ProtectedData.Unprotect(protectedBytes,Entropy(root),DataProtectionScope.CurrentUser);

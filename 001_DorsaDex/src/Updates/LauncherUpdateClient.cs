@@ -30,7 +30,7 @@ namespace DorsaDex.Updates
 
         internal static async Task<byte[]> FetchManifest(CancellationToken cancellation)
         {
-            HttpWebRequest request = Request("https://patch.game-updates.example/launcher/update.json");
+            HttpWebRequest request = Request(UpdateTrust.ManifestUrl);
             using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellation))
             using (linked.Token.Register(request.Abort))
             {

@@ -52,7 +52,7 @@ namespace DorsaDex.Updates
     {
         internal const string UpdaterVersion = "1.0.0.0";
         internal const string LauncherName = "ObdaTec.exe";
-        internal const string UpdaterName = "DorsaDexUpdater.exe";
+        internal const string UpdaterName = "MiroRex.exe";
         internal const int MaxManifestBytes = 65536;
         /// <summary>
         /// No BOM on write. Decoding throws on invalid bytes instead of substituting them.
@@ -164,13 +164,13 @@ namespace DorsaDex.Updates
         {
             if(Utf8.GetByteCount(envelope)>MaxManifestBytes)throw new InvalidDataException("Manifest too large");
             SignedEnvelope e=Parse<SignedEnvelope>(envelope);
-            if(e==null||e.KeyId!="dorsadex-production-20261019-01")throw new CryptographicException("Untrusted manifest key");
+            if(e==null||e.KeyId!=UpdateTrust.KeyId)throw new CryptographicException("Untrusted manifest key");
             byte[] payload=Convert.FromBase64String(e.Payload??""),sig=Convert.FromBase64String(e.Signature??"");
             // 384 bytes is the signature length for a 3072-bit RSA key.
             if(payload.Length>32000||sig.Length!=384)throw new CryptographicException("Invalid manifest signature length");
             // The signature covers the raw payload bytes, so the payload is parsed only after it
             // verifies.
-            using(var rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;rsa.FromXmlString("<RSAKeyValue><Modulus>xgz80TWyK6Bycsoxei0D4icpD8rFdrM3leykHqw0Y4fYnsIGAYwkgw3fZ31/1FXf9cVZ1cW5MWTWGY9hOtQpYkYSCaiZgowurBZEzkFxVRfK9E1gX4dzC2+AzETlx6tUfKK+bW+jQlhGD9liHATFvfU7LlXb7zsR0T1bVO9T0S5UDu82v2NVKkjo+u93Ehz5TsfjLYv6JNZQK1O7oreIiCmcjrIqT9Cfm+C9/EvqB5RYbXJhhFQtREGIO2eYkjM5wwTV6ZKnC/EShlHMY2CCypafj2OI1I9GkuHJOaP4l5GzB4Z7n9U9L0nqqgRVaNZbWycZwnrRIaHpgglRVzFBWzlMK6p60m5GruX2eFyr4CEkVyAoJeSlDy/VvzzTMcjbroubKUNtrGoUIVLR2ApnwVP3BWMKzxa4DaOKdBEIIjevDUR7IzjGxcXiRwg/xatwWtbo3dts7n4eir9G0GTBZ5aww7DLCsRqp0JCg0J7ouUHWXYm0qOkEWIiRMNMJ9zr</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),sig))throw new CryptographicException("Manifest signature verification failed");}
+            using(var rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;rsa.FromXmlString(UpdateTrust.PublicKeyXml);if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),sig))throw new CryptographicException("Manifest signature verification failed");}
             ReleaseManifest m=Parse<ReleaseManifest>(Utf8.GetString(payload));
             // The ReleaseId becomes a URL segment. The pattern and the ".." check keep it inside
             // releases/.
@@ -181,7 +181,7 @@ namespace DorsaDex.Updates
             if(!Regex.IsMatch(m.Sha256??"",@"\A[0-9a-f]{64}\z")||!Regex.IsMatch(m.UpdaterSha256??"",@"\A[0-9a-f]{64}\z")||m.Size<4096||m.Size>67108864)throw new InvalidDataException("Invalid release hash/size");
             // Allows five minutes of clock skew. A timestamp further in the future is rejected.
             DateTime rel;if(!DateTime.TryParseExact(m.ReleasedUtc,"yyyy-MM-dd'T'HH:mm:ss'Z'",CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal,out rel)||rel>DateTime.UtcNow.AddMinutes(5))throw new InvalidDataException("Invalid release timestamp");
-            Uri origin=new Uri("https://downloads.example/launcher/update.json"),expected=new Uri(origin,"releases/"+m.ReleaseId+"/ObdaTec.exe");
+            Uri origin=new Uri(UpdateTrust.ManifestUrl),expected=new Uri(origin,"releases/"+m.ReleaseId+"/"+LauncherName);
             // The URL must equal the one built from the release ID exactly, not just share its
             // host.
             if(origin.Scheme!="https"||m.DownloadUrl!=expected.AbsoluteUri||expected.Scheme!="https"||!string.IsNullOrEmpty(expected.UserInfo))throw new InvalidDataException("Download URL is outside the trusted release origin");

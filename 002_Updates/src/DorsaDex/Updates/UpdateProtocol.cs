@@ -32,7 +32,7 @@ namespace DorsaDex.Updates {
 
     internal static class UpdateProtocol {
         internal const string UpdaterVersion = "1.0.0.0";
-        internal const string LauncherName = "DorsaDexLauncher.exe";
+        internal const string LauncherName = "ObdaTec.exe";
         internal const string UpdaterName = "MiroRex.exe";
         internal const int MaxManifestBytes = 65536;
         // Validate bytes to avoid lossy UTF-16 substitution before SHA comparison and transaction journaling.
@@ -145,7 +145,7 @@ namespace DorsaDex.Updates {
             if (Utf8.GetByteCount(envelope) > MaxManifestBytes) throw new InvalidDataException("Manifest too large");
             var signed = Parse<SignedEnvelope>(envelope);
             // The key ID must match exactly before any Base64 decoding or RSA work.
-            if (signed == null || signed.KeyId != "dorsadex-production-20261019-01")
+            if (signed == null || signed.KeyId != UpdateTrust.KeyId)
                 throw new CryptographicException("Untrusted manifest key");
             byte[] payload = Convert.FromBase64String(signed.Payload ?? ""); byte[] signature = Convert.FromBase64String(signed.Signature ?? "");
             // A 384-byte signature is what a 3072-bit RSA key produces, so any other length cannot
@@ -155,7 +155,7 @@ namespace DorsaDex.Updates {
             using (var rsa = new RSACryptoServiceProvider()) {
                 // Keeps the imported public key out of the machine key container.
                 rsa.PersistKeyInCsp = false;
-                rsa.FromXmlString("<RSAKeyValue><Modulus>xgz80TWyK6Bycsoxei0D4icpD8rFdrM3leykHqw0Y4fYnsIGAYwkgw3fZ31/1FXf9cVZ1cW5MWTWGY9hOtQpYkYSCaiZgowurBZEzkFxVRfK9E1gX4dzC2+AzETlx6tUfKK+bW+jQlhGD9liHATFvfU7LlXb7zsR0T1bVO9T0S5UDu82v2NVKkjo+u93Ehz5TsfjLYv6JNZQK1O7oreIiCmcjrIqT9Cfm+C9/EvqB5RYbXJhhFQtREGIO2eYkjM5wwTV6ZKnC/EShlHMY2CCypafj2OI1I9GkuHJOaP4l5GzB4Z7n9U9L0nqqgRVaNZbWycZwnrRIaHpgglRVzFBWzlMK6p60m5GruX2eFyr4CEkVyAoJeSlDy/VvzzTMcjbroubKUNtrGoUIVLR2ApnwVP3BWMKzxa4DaOKdBEIIjevDUR7IzjGxcXiRwg/xatwWtbo3dts7n4eir9G0GTBZ5aww7DLCsRqp0JCg0J7ouUHWXYm0qOkEWIiRMNMJ9zr</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                rsa.FromXmlString(UpdateTrust.PublicKeyXml);
                 // The signature covers the raw payload bytes with SHA-256, and the payload is
                 // parsed as a manifest only after this passes.
                 if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature))
@@ -174,11 +174,11 @@ namespace DorsaDex.Updates {
             // Allows 5 minutes of clock skew. Any release stamped further ahead is rejected.
             DateTime released; if (!DateTime.TryParseExact(manifest.ReleasedUtc, "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out released) || released > DateTime.UtcNow.AddMinutes(5))
                 throw new InvalidDataException("Invalid release timestamp");
-            var root = new Uri("https://patch.launcher-host.example/launcher/update.json");
+            var root = new Uri(UpdateTrust.ManifestUrl);
             // The relative URI replaces the last segment of the root, giving
-            // .../launcher/releases/<ReleaseId>/DorsaDexLauncher.exe. DownloadUrl must equal this
+            // .../launcher/releases/<ReleaseId>/ObdaTec.exe. DownloadUrl must equal this
             // exactly.
-            var download = new Uri(root, "releases/" + manifest.ReleaseId + "/DorsaDexLauncher.exe");
+            var download = new Uri(root, "releases/" + manifest.ReleaseId + "/" + LauncherName);
             if (root.Scheme != "https" || manifest.DownloadUrl != download.AbsoluteUri || download.Scheme != "https" || !string.IsNullOrEmpty(download.UserInfo))
                 throw new InvalidDataException("Download URL is outside the trusted release origin");
             return manifest;

@@ -7,7 +7,7 @@ namespace DorsaDex.Updates {
  /// published updates this build accepts.
  /// </summary>
  internal static class UpdateTrust {
-  internal const string ManifestUrl="https://patch.example/launcher/update.json";
+  internal const string ManifestUrl="https://patch.launcher.example/launcher/update.json";
   internal const string KeyId="dorsadex-production-20261019-01";
   internal const bool ReviewOnlyKey=false;
   /// <summary>
