@@ -83,7 +83,7 @@ namespace DorsaDex {
         async Task Run(bool repairAll) {
             if (engine == null || running) return;
             SetRunning(true);
-            try { await engine.RunAsync(repairAll, new Progress<PatchProgress>(Show), closing.Token); }
+            try { await engine.RunAsync(repairAll, new Progress<PatchProgress>(ShowProgress), closing.Token); }
             catch (Exception ex) { if (!closing.IsCancellationRequested) Fail(repairAll ? "REPAIR_FAILED" : "PATCH_FAILED", ex); }
             if (closing.IsCancellationRequested) return;
             UpdateProtocol.Log("VERIFY_STATISTICS", null, SmartVerification.Statistics(engine.GameRoot));
@@ -96,7 +96,7 @@ namespace DorsaDex {
         }
 
         void SetRunning(bool value) { running = value; check.Enabled = repair.Enabled = !value; play.Enabled = !value && engine.Ready; }
-        void Show(PatchProgress p) {
+        void ShowProgress(PatchProgress p) {
             status.Text = p.TotalBytes > 0 ? p.Message + " (" + (p.CompletedBytes / 1048576.0).ToString("0.0") + " / " + (p.TotalBytes / 1048576.0).ToString("0.0") + " MB)" : p.Message;
             bar.Value = Math.Max(0, Math.Min(100, p.Percent));
         }

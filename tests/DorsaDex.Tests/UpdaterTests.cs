@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using DorsaDex.Updates;
@@ -11,6 +12,16 @@ namespace DorsaDex.Tests {
     /// vendor's signature, so these tests reach the refusals in front of it.
     /// </summary>
     public class UpdaterTests {
+        [Fact]
+        public void BothProgramsAgreeOnTheNamesAndTheTrustedOrigin() {
+            Assembly updater = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MiroRex.exe"));
+            Func<string, string, object> constant = (type, name) => updater.GetType("DorsaDex.Updates." + type).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
+            Assert.Equal(UpdateProtocol.LauncherName, typeof(UpdateProtocol).Assembly.GetName().Name + ".exe");
+            Assert.Equal(UpdateProtocol.UpdaterName, updater.GetName().Name + ".exe");
+            Assert.Equal(new object[] { UpdateProtocol.LauncherName, UpdateProtocol.UpdaterName, UpdateProtocol.UpdaterVersion, UpdateTrust.ManifestUrl, UpdateTrust.KeyId, UpdateTrust.PublicKeyXml },
+                new[] { constant("UpdateProtocol", "LauncherName"), constant("UpdateProtocol", "UpdaterName"), constant("UpdateProtocol", "UpdaterVersion"), constant("UpdateTrust", "ManifestUrl"), constant("UpdateTrust", "KeyId"), constant("UpdateTrust", "PublicKeyXml") });
+        }
+
         [Fact]
         public void ACallWithoutATransactionExitsOneAndIsLogged() {
             string dir = Support.Install("ObdaTec.exe", "MiroRex.exe");
