@@ -233,7 +233,7 @@ namespace DorsaDex {
                 if(value==null || value.Schema!=2 || value.Root!=Path.GetFullPath(root).ToUpperInvariant() || value.Files==null || value.Files.Count>200000) throw new InvalidDataException("Invalid cache scope");
                 session.CacheState="AUTHENTICATED_CACHE";
                 return new Cache{ files=value.Files };
-            } catch(Exception ex) { if(!(ex is IOException||ex is UnauthorizedAccessException||ex is CryptographicException||ex is FormatException||ex is ArgumentException||ex is InvalidOperationException)) throw; session.CacheState="INVALID_CACHE_REVALIDATED"; return new Cache(); }
+            } catch(Exception ex) { if(!(ex is IOException||ex is InvalidDataException||ex is UnauthorizedAccessException||ex is CryptographicException||ex is FormatException||ex is ArgumentException||ex is InvalidOperationException)) throw; session.CacheState="INVALID_CACHE_REVALIDATED"; return new Cache(); }
         }
         public static void Save(string path,object value) {
             Cache cache=value as Cache; if(cache==null) throw new InvalidDataException("Invalid verification cache");

@@ -119,15 +119,17 @@ namespace DorsaDex.Tests {
         }
 
         [Fact]
-        public async Task ACacheCopiedToAnotherGameFolderIsNotTrusted() {
+        public async Task ACacheCopiedToAnotherGameFolderOrWithoutAFileListIsNotTrusted() {
             using (PatchEngine engine = Engine(game)) await engine.RunAsync(false, null, CancellationToken.None);
             string copy = Support.TempDir();
             foreach (string file in Directory.GetFiles(game, "*", SearchOption.AllDirectories)) { string target = copy + file.Substring(game.Length); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(file, target); }
-            using (PatchEngine engine = Engine(copy)) {
-                await engine.RunAsync(false, null, CancellationToken.None);
-                string statistics = SmartVerification.Statistics(engine.GameRoot);
-                Assert.Contains("\"CacheState\":\"INVALID_CACHE_REVALIDATED\"", statistics); Assert.Contains("\"HashedFiles\":2", statistics);
-            }
+            SmartVerification.Save(Game(".dorsadex/verified.json"), new Cache());
+            foreach (string root in new[] { copy, game })
+                using (PatchEngine engine = Engine(root)) {
+                    await engine.RunAsync(false, null, CancellationToken.None);
+                    string statistics = SmartVerification.Statistics(engine.GameRoot);
+                    Assert.True(engine.Ready); Assert.Contains("\"CacheState\":\"INVALID_CACHE_REVALIDATED\"", statistics); Assert.Contains("\"HashedFiles\":2", statistics);
+                }
         }
     }
 }
