@@ -82,7 +82,7 @@ public sealed class PatchEngine:IDisposable {
    }
    // The cache is written to verified.new first and then swapped in, so verified.json is never
    // left half-written.
-   token.ThrowIfCancellationRequested();var tempCache=Path.Combine(stateDir,"verified.json");UpdateProtocol.NoLinks(tempCache);var staged=Path.Combine(stateDir,"verified.new");UpdateProtocol.NoLinks(staged);SmartVerification.Save(staged,new Cache{files=verified});if(File.Exists(tempCache))File.Replace(staged,tempCache,null);else File.Move(staged,tempCache);
+   token.ThrowIfCancellationRequested();var cacheFile=Path.Combine(stateDir,"verified.json");UpdateProtocol.NoLinks(cacheFile);var staged=Path.Combine(stateDir,"verified.new");UpdateProtocol.NoLinks(staged);SmartVerification.Save(staged,new Cache{files=verified});if(File.Exists(cacheFile))File.Replace(staged,cacheFile,null);else File.Move(staged,cacheFile);
    // pending.json is deleted only after the cache is saved. A crash between the two steps still
    // forces a full check on the next run.
    var pending=Path.Combine(stateDir,"pending.json");UpdateProtocol.NoLinks(pending);if(File.Exists(pending))File.Delete(pending);SmartVerification.Complete(GameRoot);Ready=true;Progress(progress,"เกมเป็นเวอร์ชันล่าสุด",0,0,100);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Cache;
 using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -69,8 +68,7 @@ namespace DorsaDex.Updates
             // from anywhere else returns false.
             using (Process current = Process.GetCurrentProcess()) if (!string.Equals(UpdateProtocol.CanonicalPath(current.MainModule.FileName), UpdateProtocol.Target, StringComparison.OrdinalIgnoreCase)) return false;
             Report(progress, "กำลังตรวจสอบ Launcher เวอร์ชันใหม่...");
-            Encoding utf8 = UpdateProtocol.Utf8;
-            string envelopeText = utf8.GetString(await FetchManifest(cancellation).ConfigureAwait(false));
+            string envelopeText = UpdateProtocol.Utf8.GetString(await FetchManifest(cancellation).ConfigureAwait(false));
             ReleaseManifest manifest = UpdateProtocol.VerifyEnvelope(envelopeText);
             int comparison = UpdateProtocol.Version(manifest.BuildVersion).CompareTo(UpdateProtocol.Version(UpdateProtocol.CurrentVersion));
             // An equal version counts as current. Only a strictly newer signed build goes on.
