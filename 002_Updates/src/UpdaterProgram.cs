@@ -13,7 +13,7 @@ internal static class UpdaterProgram {
  private static Process StartLauncher(string argument){ProcessStartInfo info=new ProcessStartInfo(UpdateProtocol.Target,argument);info.UseShellExecute=false;info.WorkingDirectory=UpdateProtocol.Root;return Process.Start(info);} 
  private static void Validate(UpdateJob job,ReleaseManifest release){
    UpdateProtocol.JobDirectory(job);UpdateProtocol.NoLinks(UpdateProtocol.Target);UpdateProtocol.NoLinks(UpdateProtocol.Helper);
-   if(UpdateProtocol.Sha256(UpdateProtocol.Helper)!=release.UpdaterSha256||UpdateProtocol.Version(release.MinimumUpdaterVersion)>UpdateProtocol.Version("1.0.0.0"))throw new CryptographicException("Updater hash/protocol mismatch");
+   if(UpdateProtocol.Sha256(UpdateProtocol.Helper)!=release.UpdaterSha256||UpdateProtocol.Version(release.MinimumUpdaterVersion)>UpdateProtocol.Version(UpdateProtocol.UpdaterVersion))throw new CryptographicException("Updater hash/protocol mismatch");
    // An equal version is also rejected, so the same build is never reinstalled.
    UpdateProtocol.Version(job.OriginalVersion);if(UpdateProtocol.Version(release.BuildVersion)<=UpdateProtocol.Version(job.OriginalVersion))throw new InvalidDataException("Downgrade/reinstall rejected");
    // Only 64 lowercase hex digits pass; hashes are compared as plain strings later, so case

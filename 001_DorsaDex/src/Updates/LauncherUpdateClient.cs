@@ -40,16 +40,16 @@ namespace DorsaDex.Updates
                 {
                     // ContentLength is -1 when the header is absent, so this only rejects a
                     // declared size. The read loop enforces the real limit.
-                    if (response.StatusCode != HttpStatusCode.OK || response.ContentLength > 65536) throw new InvalidDataException("Launcher manifest unavailable or too large");
+                    if (response.StatusCode != HttpStatusCode.OK || response.ContentLength > UpdateProtocol.MaxManifestBytes) throw new InvalidDataException("Launcher manifest unavailable or too large");
                     using (Stream source = response.GetResponseStream())
                     using (MemoryStream result = new MemoryStream())
                     {
                         byte[] buffer = new byte[8192]; int n;
                         while ((n = await source.ReadAsync(buffer, 0, buffer.Length, linked.Token).ConfigureAwait(false)) > 0)
                         {
-                            // Checked before writing, so the buffer never holds more than 65536
-                            // bytes, however long the body runs.
-                            if (result.Length + n > 65536) throw new InvalidDataException("Launcher manifest too large");
+                            // Checked before writing, so the buffer never holds more than
+                            // MaxManifestBytes, however long the body runs.
+                            if (result.Length + n > UpdateProtocol.MaxManifestBytes) throw new InvalidDataException("Launcher manifest too large");
                             result.Write(buffer, 0, n);
                         }
                         return result.ToArray();
@@ -74,9 +74,9 @@ namespace DorsaDex.Updates
             // An equal version counts as current. Only a strictly newer signed build goes on.
             if (comparison <= 0) { UpdateProtocol.Log(comparison < 0 ? "DOWNGRADE_REJECTED" : "CURRENT", manifest.ReleaseId, "Keeping installed launcher"); return false; }
             if (UpdateProtocol.IsBlocked(manifest)) { UpdateProtocol.Log("RELEASE_BLOCKED_AFTER_ROLLBACK", manifest.ReleaseId, "Waiting for a different signed release"); return false; }
-            // This client only drives updaters up to 1.0.0.0. A manifest that needs a newer one
-            // must be installed another way.
-            if (UpdateProtocol.Version(manifest.MinimumUpdaterVersion) > UpdateProtocol.Version("1.0.0.0")) throw new InvalidDataException("Updater รุ่นนี้ยังไม่รองรับรุ่นใหม่ กรุณารับชุด Bootstrap ใหม่");
+            // This client only drives updaters up to UpdaterVersion. A manifest that needs a newer
+            // one must be installed another way.
+            if (UpdateProtocol.Version(manifest.MinimumUpdaterVersion) > UpdateProtocol.Version(UpdateProtocol.UpdaterVersion)) throw new InvalidDataException("Updater รุ่นนี้ยังไม่รองรับรุ่นใหม่ กรุณารับชุด Bootstrap ใหม่");
             // The helper is launched only when its hash equals the signed value in the manifest.
             if (!File.Exists(UpdateProtocol.Helper) || UpdateProtocol.Sha256(UpdateProtocol.Helper) != manifest.UpdaterSha256) throw new CryptographicException("Updater ไม่ตรงกับข้อมูลที่ลงลายเซ็นไว้ กรุณารับชุด Bootstrap ที่ถูกต้อง");
             Report(progress, "พบการอัปเดต Launcher");
