@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Net; using System.Net.Http; using System.Runtime.CompilerServices; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using DorsaDex.Updates;
+using System; using System.Collections.Generic; using System.Diagnostics; using System.IO; using System.Linq; using System.Net.Http; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using DorsaDex.Updates;
 namespace DorsaDex {
 public sealed class PatchEngine:IDisposable {
  public const string LaunchArguments="-stage -dev -lang en-eu-x-gm -noupdate -threads 4";

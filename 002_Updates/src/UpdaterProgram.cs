@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
-using System.Web.Script.Serialization;
 using DorsaDex.Updates;
 
 internal static class UpdaterProgram {

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
 namespace DorsaDex.Updates {
  /// <summary>
  /// Constants used to find and check the launcher update manifest; the values below decide which
